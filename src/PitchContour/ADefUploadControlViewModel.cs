@@ -10,9 +10,7 @@
 using System;
 using System.Net;
 using System.Windows;
-using System.Windows.Ink;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using System.ComponentModel;
 using System.IO;
 using PitchContour.ViewModels;

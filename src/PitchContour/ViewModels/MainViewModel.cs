@@ -90,6 +90,7 @@ namespace PitchContour.ViewModels
 
         public void StartRecording(object param)
         {
+            DoStartRecording();
         }
 
         private bool CanStartRecording(object param)
@@ -106,6 +107,7 @@ namespace PitchContour.ViewModels
 
         public void StopRecording(object param)
         {
+            DoStopRecording();
         }
 
         private bool CanStopRecording(object param)
