@@ -19,7 +19,6 @@ namespace System.Windows.Controls
 
     public class ContentControl : Control
     {
-        public object Content { get; set; }
     }
 
     public class UserControl : Control
