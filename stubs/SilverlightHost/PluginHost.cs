@@ -73,7 +73,7 @@ namespace SilverlightHost
             return Dispatcher.Main.Run(done, timeout);
         }
 
-        public FrameworkElement Find(string name)
+        private FrameworkElement Find(string name)
         {
             return Elements(App.RootVisual).FirstOrDefault(e => e.Name == name);
         }
