@@ -37,10 +37,10 @@ namespace AudioRecorder.Audio
         }
     }
 
-    /// <summary>Takes the captured PCM into a buffer and raises EncoderIsFull once it is full.</summary>
+    /// <summary>Counts the captured PCM against its buffer's size and raises EncoderIsFull once it is full.</summary>
     public class AudioEncoder : AudioSink
     {
-        private readonly byte[] buffer = new byte[10 * 1024 * 1024];
+        private const int BufferSize = 10 * 1024 * 1024;
         private int used;
 
         public event EventHandler EncoderIsFull;
@@ -60,12 +60,10 @@ namespace AudioRecorder.Audio
 
         protected override void OnSamples(long sampleTimeInHundredNanoseconds, long sampleDurationInHundredNanoseconds, byte[] sampleData)
         {
-            if (used == buffer.Length)
+            if (used == BufferSize)
                 return;
-            int count = Math.Min(sampleData.Length, buffer.Length - used);
-            Array.Copy(sampleData, 0, buffer, used, count);
-            used += count;
-            if (used == buffer.Length)
+            used += Math.Min(sampleData.Length, BufferSize - used);
+            if (used == BufferSize)
                 EncoderIsFull?.Invoke(this, EventArgs.Empty);
         }
     }
