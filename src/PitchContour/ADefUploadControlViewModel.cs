@@ -4,7 +4,7 @@
  * private overload. That overload derives the handler address from the plug-in's own source URI,
  * creates a FileUpload and subscribes to its progress and status events. Progress feeds
  * FileuploadPercentProperty, and a Complete status clears the selection, resets Uploading and runs
- * GetFilesCommand on MainViewModell_VM. MainViewModell_VM must therefore be assigned before any
+ * GetFilesCommand on MainViewModell_VM; Error and Canceled reset Uploading only. MainViewModell_VM must therefore be assigned before any
  * upload completes. Every property raises PropertyChanged so bound views stay in step.
  */
 using System;
@@ -32,7 +32,7 @@ namespace PitchContour
 
 
         /// <summary>
-        /// True from the moment the command starts an upload until the Complete status arrives;
+        /// True from the moment the command starts an upload until it ends in Complete, Error or Canceled;
         /// CanUploadFile reads it to refuse a second start.
         /// </summary>
         bool _Uploading = false;
@@ -169,8 +169,8 @@ namespace PitchContour
         }
 
         /// <summary>
-        /// Only the Complete status is acted on; any other status leaves Uploading and the selected
-        /// file as they were.
+        /// Complete clears the selected file and Uploading; Error and Canceled clear only Uploading,
+        /// so the same file can be sent again.
         /// </summary>
         void upload_StatusChanged(object sender, EventArgs e)
         {
@@ -185,6 +185,8 @@ namespace PitchContour
                 MainViewModell_VM.GetFilesCommand.Execute(null);
 
             }
+            else if (_fileupload.Status == FileUploadStatus.Error || _fileupload.Status == FileUploadStatus.Canceled)
+                Uploading = false;
         }
 
         #endregion

@@ -41,9 +41,9 @@ namespace ValdeTec
 
         #region Dependency Properties
 
-        public static readonly DependencyProperty FileDialogDialogResultProperty = DependencyProperty.Register("FileDialogDialogResultProperty", typeof(System.IO.FileInfo), typeof(DropFilesToUploadBehavior), null);
+        public static readonly DependencyProperty FileDialogDialogResultProperty = DependencyProperty.Register("FileDialogDialogResult", typeof(System.IO.FileInfo), typeof(DropFilesToUploadBehavior), null);
 
-        public static readonly DependencyProperty ParentControlProperty = DependencyProperty.Register("ParentControlProperty", typeof(object), typeof(DropFilesToUploadBehavior), null);
+        public static readonly DependencyProperty ParentControlProperty = DependencyProperty.Register("ParentControl", typeof(object), typeof(DropFilesToUploadBehavior), null);
 
         public static readonly DependencyProperty SelectedFileNameProperty = DependencyProperty.Register("SelectedFileName", typeof(string), typeof(DropFilesToUploadBehavior), null);
 
@@ -101,6 +101,8 @@ namespace ValdeTec
                 // When several files are dropped, only the first is used and the others are
                 // ignored.
                 FileInfo[] s = (e.Data.GetData(DataFormats.FileDrop)) as FileInfo[];
+                if (s == null)
+                    return;
                 FileDialogDialogResult = s[0];
 
                 // Extension already includes the dot. CheckFileExtension calls Path.GetExtension

@@ -58,9 +58,9 @@ namespace ValdeTec
 
         #region Dependency Properties
 
-        public static readonly DependencyProperty FileDialogDialogResultProperty = DependencyProperty.Register("FileDialogDialogResultProperty", typeof(System.IO.FileInfo), typeof(OpenFileDialogBoxBehavior), null);
+        public static readonly DependencyProperty FileDialogDialogResultProperty = DependencyProperty.Register("FileDialogDialogResult", typeof(System.IO.FileInfo), typeof(OpenFileDialogBoxBehavior), null);
 
-        public static readonly DependencyProperty ParentControlProperty = DependencyProperty.Register("ParentControlProperty", typeof(object), typeof(OpenFileDialogBoxBehavior), null);
+        public static readonly DependencyProperty ParentControlProperty = DependencyProperty.Register("ParentControl", typeof(object), typeof(OpenFileDialogBoxBehavior), null);
 
         public static readonly DependencyProperty DialogFilterProperty = DependencyProperty.Register("DialogFilter", typeof(string), typeof(OpenFileDialogBoxBehavior), null);
 
@@ -75,10 +75,9 @@ namespace ValdeTec
             OpenFileDialog _dialog = new OpenFileDialog();
             _dialog.Filter = DialogFilter;
 
-            // The return value of ShowDialog is not checked. On cancel, File is null, so the
-            // assignment below clears any earlier result and the name and visual state are left
-            // unchanged.
-            _dialog.ShowDialog();
+            // On cancel the earlier result, its name and the visual state are left unchanged.
+            if (_dialog.ShowDialog() != true)
+                return;
 
             FileDialogDialogResult = _dialog.File;
 

@@ -24,7 +24,7 @@ namespace PitchContour.Tests
             app = PitchContour.Web.Site.Create(new[] { "--urls", "http://127.0.0.1:0", "--Files", Files, "--Logging:LogLevel:Default", "Warning" });
             app.Start();
             Address = app.Urls.First() + "/PitchContour.Web";
-            Wav.Tone(Path.Combine(Files, "sample1.wav"), 150, 260);
+            Wav.Tone(Path.Combine(Files, "sample1.wav"), 150, 200, 200, 260);
             Wav.Tone(Path.Combine(Files, "sample2.wav"), 220, 130);
             Wav.Tone(Path.Combine(Files, "sample3.wav"), 140, 250);
         }
@@ -42,17 +42,20 @@ namespace PitchContour.Tests
 
     public static class Wav
     {
-        /// <summary>Writes a one-second tone gliding from one frequency to another (0 to 0: silence), 16 kHz mono, between short silences.</summary>
-        public static void Tone(string path, double fromHz, double toHz)
+        /// <summary>Writes one-second tones, each gliding from one frequency of a pair to the other (0 to 0: silence), 16 kHz mono, between short silences.</summary>
+        public static void Tone(string path, params double[] glides)
         {
             using (WaveFileWriter writer = new WaveFileWriter(path, new WaveFormat(16000, 16, 1)))
             {
-                writer.Write(new byte[3200], 0, 3200);
-                double phase = 0;
-                for (int i = 0; i < 16000; i++)
+                for (int g = 0; g < glides.Length; g += 2)
                 {
-                    phase += 2 * Math.PI * (fromHz + (toHz - fromHz) * i / 16000) / 16000;
-                    writer.WriteSample((float)(0.5 * Math.Sin(phase)));
+                    writer.Write(new byte[3200], 0, 3200);
+                    double phase = 0;
+                    for (int i = 0; i < 16000; i++)
+                    {
+                        phase += 2 * Math.PI * (glides[g] + (glides[g + 1] - glides[g]) * i / 16000) / 16000;
+                        writer.WriteSample((float)(0.5 * Math.Sin(phase)));
+                    }
                 }
                 writer.Write(new byte[3200], 0, 3200);
             }

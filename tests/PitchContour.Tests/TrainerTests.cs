@@ -86,8 +86,13 @@ namespace PitchContour.Tests
             Type("click next");
             Assert.StartsWith("3.", ViewModel.SampleTitle);
             Assert.False(ViewModel.IsNextEnabled);
+            Type("mic " + Path.Combine(site.Files, "sample3.wav"));
+            Type("click microphone");
+            Type("click microphone");
+            Assert.True(RunUntil(() => ViewModel.UserVoicePitchData != ""));
 
             Type("click previous");
+            Assert.Equal("", ViewModel.UserVoicePitchData);
             Assert.True(RunUntil(() => ViewModel.SampleVoicePitchData == second));
             Type("click previous");
             Assert.True(RunUntil(() => ViewModel.SampleVoicePitchData == first));
@@ -105,6 +110,13 @@ namespace PitchContour.Tests
             Assert.True(ViewModel.IsMicrophoneOn);
             Type("click microphone");
             Assert.False(ViewModel.IsMicrophoneOn);
+            // The site has no analysis of the recording for the first seconds; the trainer asks again.
+            string uploaded = Path.Combine(site.Files, "user1.wav");
+            Assert.True(RunUntil(() => File.Exists(uploaded)));
+            File.Move(uploaded, uploaded + ".later");
+            DateTime later = DateTime.Now.AddSeconds(3.5);
+            Assert.True(RunUntil(() => DateTime.Now > later));
+            File.Move(uploaded + ".later", uploaded);
             Assert.True(RunUntil(() => ViewModel.Grade == 100));
 
             using (WaveFileReader heard = new WaveFileReader(sample))
@@ -124,6 +136,11 @@ namespace PitchContour.Tests
             Type("click microphone");
             Type("click microphone");
             Assert.True(RunUntil(() => ViewModel.Grade < 100));
+
+            Type("mic " + sample);
+            Type("click microphone");
+            Type("click microphone");
+            Assert.True(RunUntil(() => ViewModel.Grade == 100));
         }
 
         [Fact]
@@ -131,8 +148,8 @@ namespace PitchContour.Tests
         {
             Type("click playSample");
             Type("click playOwnVoice");
-            Assert.Equal("http://localhost:51188/PitchContour.Web/Files/sample1.mp3", ViewModel.SampleVoiceMediaElement.Played.AbsoluteUri);
-            Assert.Equal("http://localhost:51188/PitchContour.Web/Files/user1.mp3", ViewModel.UserVoiceMediaElement.Played.AbsoluteUri);
+            Assert.Equal(site.Address + "/Files/sample1.mp3", ViewModel.SampleVoiceMediaElement.Played.AbsoluteUri);
+            Assert.Equal(site.Address + "/Files/user1.mp3", ViewModel.UserVoiceMediaElement.Played.AbsoluteUri);
         }
 
         [Fact]
@@ -148,11 +165,14 @@ namespace PitchContour.Tests
             string picked = Path.Combine(Directory.CreateTempSubdirectory().FullName, "lecture notes.txt");
             byte[] content = new byte[4 * 1024 * 1024 + 1000];
             new Random(1).NextBytes(content);
-            File.WriteAllBytes(picked, content);
 
             Type("pick " + picked);
             Type("click browse");
             Assert.Equal("lecture no ...", ViewModel.ADefUploadControlViewModel_VM.SelectedFileNameProperty);
+            // Not written yet: the upload ends in Error, and the user can try again.
+            Type("click upload");
+            Assert.True(RunUntil(() => !ViewModel.ADefUploadControlViewModel_VM.Uploading));
+            File.WriteAllBytes(picked, content);
             Type("click upload");
             Assert.True(RunUntil(() => ViewModel.SilverlightFiles.Any(f => f.Name == "lecture notes.txt")));
 

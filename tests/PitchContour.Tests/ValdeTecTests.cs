@@ -13,7 +13,7 @@ namespace PitchContour.Tests
     public class ValdeTecTests
     {
         [Fact]
-        public void DialogBehaviourTakesThePickedFileAndACancelClearsIt()
+        public void DialogBehaviourTakesThePickedFileAndACancelKeepsIt()
         {
             UserControl parent = new UserControl();
             Button browse = new Button();
@@ -30,7 +30,7 @@ namespace PitchContour.Tests
             Assert.Equal("FileSelectedState", parent.VisualState);
 
             browse.PerformClick();
-            Assert.Null(dialog.FileDialogDialogResult);
+            Assert.Equal("recording_2.wav", dialog.FileDialogDialogResult.Name);
         }
 
         [Fact]

@@ -547,6 +547,11 @@ namespace PitchContour.ViewModels
             if (_captureSource.State != CaptureState.Stopped)
                 return;
 
+            if (_sink != null)
+                _sink.CaptureSource = null;
+            if (encoder != null)
+                encoder.CaptureSource = null;
+
             _sink = new MemoryAudioSink();
             _sink.CaptureSource = _captureSource;
             _captureSource.Start();
@@ -585,6 +590,7 @@ namespace PitchContour.ViewModels
             {
                 wavStream.WriteTo(fileStream);
             }
+            isoFile.Dispose();
 
 
             UploadFile(fileName, wavStream);
@@ -598,13 +604,13 @@ namespace PitchContour.ViewModels
 
         private void DoPlaySampleVoice()
         {
-            sampleVoiceMediaElement.Source = new Uri(string.Format("http://localhost:51188/PitchContour.Web/Files/{0}.mp3", ExerciseManager.Instance.CurrentExercise.SampleAudioName));
+            sampleVoiceMediaElement.Source = new Uri(Application.Current.Host.Source, string.Format("../Files/{0}.mp3", ExerciseManager.Instance.CurrentExercise.SampleAudioName));
             sampleVoiceMediaElement.Play();
         }
 
         private void DoPlayUserVoice()
         {
-            userVoiceMediaElement.Source = new Uri(string.Format("http://localhost:51188/PitchContour.Web/Files/{0}.mp3", ExerciseManager.Instance.CurrentExercise.UserAudioName));
+            userVoiceMediaElement.Source = new Uri(Application.Current.Host.Source, string.Format("../Files/{0}.mp3", ExerciseManager.Instance.CurrentExercise.UserAudioName));
             userVoiceMediaElement.Play();
         }
 
@@ -617,14 +623,14 @@ namespace PitchContour.ViewModels
             {
                 DoGetSampleVoicePitchData(true);
 
-                SampleVoiceMediaPosition = TimeSpan.Zero;
+                UserVoiceMediaPosition = TimeSpan.Zero;
 
-                SampleVoicePitchData = "";
-                SampleVoicePitchValues = new FileManager.ArrayOfInt();
-                SampleVoiceSlicedPitchData = "";
-                SampleVoiceWavePath = "";
+                UserVoicePitchData = "";
+                UserVoicePitchValues = new FileManager.ArrayOfInt();
+                UserVoiceSlicedPitchData = "";
+                UserVoiceWavePath = "";
 
-                sampleVoiceMediaElement.Source = new Uri(string.Format("http://localhost:51188/PitchContour.Web/Files/{0}.mp3", ExerciseManager.Instance.CurrentExercise.SampleAudioName));
+                sampleVoiceMediaElement.Source = new Uri(Application.Current.Host.Source, string.Format("../Files/{0}.mp3", ExerciseManager.Instance.CurrentExercise.SampleAudioName));
                 userVoiceMediaElement.Source = null;
             }
 
@@ -648,7 +654,7 @@ namespace PitchContour.ViewModels
                 UserVoiceSlicedPitchData = "";
                 UserVoiceWavePath = "";
 
-                sampleVoiceMediaElement.Source = new Uri(string.Format("http://localhost:51188/PitchContour.Web/Files/{0}.mp3", ExerciseManager.Instance.CurrentExercise.SampleAudioName));
+                sampleVoiceMediaElement.Source = new Uri(Application.Current.Host.Source, string.Format("../Files/{0}.mp3", ExerciseManager.Instance.CurrentExercise.SampleAudioName));
                 userVoiceMediaElement.Source = null;
             }
 
@@ -674,9 +680,11 @@ namespace PitchContour.ViewModels
             ws.Endpoint.Address = new EndpointAddress(GetBaseAddress());
             ws.GetAudioAnalysisCompleted += (s, e) =>
             {
+                if (e.Error != null)
+                    return;
                 FileManager.ArrayOfInt pitchValues = e.Result.PitchValues;
                 SampleVoicePitchValues = pitchValues;
-                SampleVoicePitchData = GeneratePitchData(pitchValues, 0, 1.0);
+                SampleVoicePitchData = GeneratePitchData(pitchValues, 0, 1.0, () => DoGetSampleVoicePitchData(false));
 
                 FileManager.ArrayOfInt waveValues = e.Result.WaveValues;
                 SampleVoiceWavePath = GenerateWavePath(waveValues);
@@ -696,6 +704,8 @@ namespace PitchContour.ViewModels
 
             ws.GetAudioAnalysisCompleted += (s, e) =>
             {
+                if (e.Error != null)
+                    return;
                 FileManager.ArrayOfInt pitchValues = e.Result.PitchValues;
                 UserVoicePitchValues = pitchValues;
 
@@ -717,7 +727,7 @@ namespace PitchContour.ViewModels
 
                 int uselessPointCount = (int)((sampleVoicePitchValues.Count() - pitchValues.Count()) / slope1);
 
-                UserVoicePitchData = GeneratePitchData(pitchValues, 0, 1.0);
+                UserVoicePitchData = GeneratePitchData(pitchValues, 0, 1.0, timer.Start);
 
                 FileManager.ArrayOfInt waveValues = e.Result.WaveValues;
                 UserVoiceWavePath = GenerateWavePath(waveValues);
@@ -734,6 +744,9 @@ namespace PitchContour.ViewModels
 
         private void GenerateGrade()
         {
+            // A copy: RemoveInconsistentSegments removes from it, and the sample's slopes are needed
+            // whole for the next recording.
+            List<double> sampleSlicedSlopes = this.sampleSlicedSlopes.ToList();
             double correctSlopeCount = 0.0;
 
             int sampleLength = GetLastX(sampleVoicePitchValues) - GetFirstX(sampleVoicePitchValues);
@@ -781,7 +794,7 @@ namespace PitchContour.ViewModels
             int userSegmentCountAll = GetPitchSegmentLengthList(userVoicePitchValues).Count();
             
             double segmentCountDifference = (double)Math.Abs(userSegmentList.Count() - sampleSegmentList.Count()) / (double)sampleSegmentCountAll;
-            Grade = (int)((correctSlopeCount / x2) * CANVAS_HEIGHT * (1 - segmentCountDifference));
+            Grade = x2 == 0 ? 0 : (int)((correctSlopeCount / x2) * CANVAS_HEIGHT * (1 - segmentCountDifference));
         }
 
         private static int RemoveLeastImportantSegments(List<double> slopeList, List<int> segmentList, int removeCount)
@@ -1053,7 +1066,7 @@ namespace PitchContour.ViewModels
             return sb.ToString();
         }
 
-        private string GeneratePitchData(FileManager.ArrayOfInt pitchValues, int offset, double xAdjustFactor)
+        private string GeneratePitchData(FileManager.ArrayOfInt pitchValues, int offset, double xAdjustFactor, Action retry)
         {
             StringBuilder sb = new StringBuilder();
             if (pitchValues.Count() > 0)
@@ -1095,7 +1108,7 @@ namespace PitchContour.ViewModels
                 pitchDataTimer.Tick += (s, e) =>
                 {
                     pitchDataTimer.Stop();
-                    DoGetSampleVoicePitchData(false);
+                    retry();
                 };
                 pitchDataTimer.Start();
             }
