@@ -4,8 +4,9 @@
  * private overload. That overload derives the handler address from the plug-in's own source URI,
  * creates a FileUpload and subscribes to its progress and status events. Progress feeds
  * FileuploadPercentProperty, and a Complete status clears the selection, resets Uploading and runs
- * GetFilesCommand on MainViewModell_VM; Error and Canceled reset Uploading only. MainViewModell_VM must therefore be assigned before any
- * upload completes. Every property raises PropertyChanged so bound views stay in step.
+ * GetFilesCommand on MainViewModel_VM; Error and Canceled reset Uploading only. MainViewModel_VM
+ * must therefore be assigned before any upload completes. Every property raises PropertyChanged so
+ * bound views stay in step.
  */
 using System;
 using System.Net;
@@ -44,7 +45,7 @@ namespace PitchContour
         /// "42 %" and an unset value as " %".
         /// </summary>
         string _FileuploadPercentProperty;
-        MainViewModel _MainViewModell_VM;
+        MainViewModel _MainViewModel_VM;
 
         #endregion
 
@@ -130,15 +131,15 @@ namespace PitchContour
         }
 
 
-        public MainViewModel MainViewModell_VM
+        public MainViewModel MainViewModel_VM
         {
-            get { return _MainViewModell_VM; }
+            get { return _MainViewModel_VM; }
             set 
             {
-                if (MainViewModell_VM != value)
+                if (MainViewModel_VM != value)
                 {
-                    _MainViewModell_VM = value;
-                    NotifyPropertyChanged("MainViewModell_VM");             
+                    _MainViewModel_VM = value;
+                    NotifyPropertyChanged("MainViewModel_VM");             
                 }
             }
         }
@@ -180,9 +181,9 @@ namespace PitchContour
                 SelectedFileProperty = null;
                 Uploading = false;
 
-                // Throws if MainViewModell_VM was never assigned, because it is used without a
+                // Throws if MainViewModel_VM was never assigned, because it is used without a
                 // null check.
-                MainViewModell_VM.GetFilesCommand.Execute(null);
+                MainViewModel_VM.GetFilesCommand.Execute(null);
 
             }
             else if (_fileupload.Status == FileUploadStatus.Error || _fileupload.Status == FileUploadStatus.Canceled)

@@ -246,7 +246,7 @@ namespace PitchContour.ViewModels
             MoveNextExerciseCommand = new DelegateCommand(MoveNextExercise, CanMoveNextExercise);
 
             ADefUploadControlViewModel_VM = new ADefUploadControlViewModel();
-            ADefUploadControlViewModel_VM.MainViewModell_VM = this;
+            ADefUploadControlViewModel_VM.MainViewModel_VM = this;
             ADefUploadControlViewModel_VM.PropertyChanged += new PropertyChangedEventHandler(ADefUploadControlViewModel_VM_PropertyChanged);
 
             AudioCaptureDevice device = CaptureDeviceConfiguration.GetDefaultAudioCaptureDevice();
