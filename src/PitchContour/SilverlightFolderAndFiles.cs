@@ -34,9 +34,9 @@ namespace PitchContour
     {
 
         string _webDomain = System.Windows.Application.Current.Host.Source.AbsoluteUri;
-        int WebServiceAddress = (System.Windows.Application.Current.Host.Source.AbsoluteUri.ToLower().IndexOf("/clientbin"));
+        int clientBinIndex = System.Windows.Application.Current.Host.Source.AbsoluteUri.ToLower().IndexOf("/clientbin");
 
-        _webDomain = Strings.Left(_webDomain, WebServiceAddress);
+        _webDomain = Strings.Left(_webDomain, clientBinIndex);
 
         Uri ServiceAddressUri = new Uri(string.Format("{0}/Webservice/WebService.asmx", _webDomain));
 

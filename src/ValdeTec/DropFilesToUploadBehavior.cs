@@ -100,10 +100,10 @@ namespace ValdeTec
             {
                 // When several files are dropped, only the first is used and the others are
                 // ignored.
-                FileInfo[] s = (e.Data.GetData(DataFormats.FileDrop)) as FileInfo[];
-                if (s == null)
+                FileInfo[] files = e.Data.GetData(DataFormats.FileDrop) as FileInfo[];
+                if (files == null)
                     return;
-                FileDialogDialogResult = s[0];
+                FileDialogDialogResult = files[0];
 
                 // Extension already includes the dot. CheckFileExtension calls Path.GetExtension
                 // on it again, which returns ".wav" unchanged for ".wav".

@@ -517,11 +517,11 @@ namespace PitchContour.ViewModels
             SilverlightFiles.Clear();
 
             SilverlightFolderAndFiles.GetLocalFiles(
-                 (Param, EventArgs) =>
+                 (sender, e) =>
                  {
-                     if (EventArgs.Error == null)
+                     if (e.Error == null)
                      {
-                         foreach (var item in EventArgs.Result)
+                         foreach (var item in e.Result)
                          {
                              SilverlightFiles.Add(item);
                          }
@@ -1176,10 +1176,10 @@ namespace PitchContour.ViewModels
         #region Helper Methods
         private static Uri GetBaseAddress()
         {
-            string u = Application.Current.Host.Source.AbsoluteUri;
-            int i = Application.Current.Host.Source.AbsoluteUri.ToLower().IndexOf("/clientbin");
-            u = Strings.Left(u, i);
-            Uri serviceUri = new Uri(string.Format("{0}/Webservice/WebService.asmx", u));
+            string webDomain = Application.Current.Host.Source.AbsoluteUri;
+            int clientBinIndex = Application.Current.Host.Source.AbsoluteUri.ToLower().IndexOf("/clientbin");
+            webDomain = Strings.Left(webDomain, clientBinIndex);
+            Uri serviceUri = new Uri(string.Format("{0}/Webservice/WebService.asmx", webDomain));
 
             return serviceUri;
         }
