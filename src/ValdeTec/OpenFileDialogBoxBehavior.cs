@@ -25,7 +25,7 @@ namespace ValdeTec
 
         public object ParentControl 
         {
-            get { return (object)GetValue(ParentControlProperty); }
+            get { return GetValue(ParentControlProperty); }
             set { SetValue(ParentControlProperty, value); } 
         }
 

@@ -415,7 +415,7 @@ namespace PitchContour.ViewModels
                 {
                     if (sampleVoiceDuration.TimeSpan.TotalMilliseconds > 0)
                     {
-                        double media = ((double)value.TotalMilliseconds / (double)sampleVoiceDuration.TimeSpan.TotalMilliseconds) * CANVAS_WIDTH;
+                        double media = (value.TotalMilliseconds / sampleVoiceDuration.TimeSpan.TotalMilliseconds) * CANVAS_WIDTH;
                         SampleVoiceMediaBorderWidth = media;
                     }
                 }
@@ -434,7 +434,7 @@ namespace PitchContour.ViewModels
                 {
                     if (userVoiceDuration.TimeSpan.TotalMilliseconds > 0)
                     {
-                        double media = ((double)value.TotalMilliseconds / (double)userVoiceDuration.TimeSpan.TotalMilliseconds) * CANVAS_WIDTH;
+                        double media = (value.TotalMilliseconds / userVoiceDuration.TimeSpan.TotalMilliseconds) * CANVAS_WIDTH;
                         UserVoiceMediaBorderWidth = media;
                     }
                 }
@@ -721,8 +721,8 @@ namespace PitchContour.ViewModels
 
                 int additionalStep = firstX1 - firstX2;
 
-                double slope1 = (double)(lastX1 - firstX1) / (double)(lastX2 - firstX2);
-                double slope2 = (double)pitchValues.Count() / (double)sampleVoicePitchValues.Count();
+                double slope1 = (double)(lastX1 - firstX1) / (lastX2 - firstX2);
+                double slope2 = (double)pitchValues.Count() / sampleVoicePitchValues.Count();
                 double slope = (slope1 * slope2 == 0) ? 1 : (slope1 * slope2);
 
                 int uselessPointCount = (int)((sampleVoicePitchValues.Count() - pitchValues.Count()) / slope1);
@@ -752,7 +752,7 @@ namespace PitchContour.ViewModels
             int sampleLength = GetLastX(sampleVoicePitchValues) - GetFirstX(sampleVoicePitchValues);
             int userLength = GetLastX(userVoicePitchValues) - GetFirstX(userVoicePitchValues);
 
-            double lengthGrade = (double)Math.Abs(userLength - sampleLength) / (double)sampleLength;
+            double lengthGrade = (double)Math.Abs(userLength - sampleLength) / sampleLength;
 
             List<int> sampleSegmentList = GetPitchSegmentLengthList(sampleVoicePitchValues).Where(v => v > 0).ToList();
             List<int> userSegmentList = GetPitchSegmentLengthList(userVoicePitchValues).Where(v => v > 0).ToList();
@@ -793,7 +793,7 @@ namespace PitchContour.ViewModels
             int sampleSegmentCountAll = GetPitchSegmentLengthList(sampleVoicePitchValues).Count();
             int userSegmentCountAll = GetPitchSegmentLengthList(userVoicePitchValues).Count();
             
-            double segmentCountDifference = (double)Math.Abs(userSegmentList.Count() - sampleSegmentList.Count()) / (double)sampleSegmentCountAll;
+            double segmentCountDifference = (double)Math.Abs(userSegmentList.Count() - sampleSegmentList.Count()) / sampleSegmentCountAll;
             Grade = x2 == 0 ? 0 : (int)((correctSlopeCount / x2) * CANVAS_HEIGHT * (1 - segmentCountDifference));
         }
 
@@ -892,7 +892,7 @@ namespace PitchContour.ViewModels
 
                     if (pitch != 0)
                     {
-                        pointList.Add(new Point((double)k, (double)pitch));
+                        pointList.Add(new Point(k, pitch));
                     }
                 }
 
@@ -948,7 +948,7 @@ namespace PitchContour.ViewModels
 
                         if (pitch != 0)
                         {
-                            pointList.Add(new Point((double)l, (double)pitch));
+                            pointList.Add(new Point(l, pitch));
                         }
                     }
 
@@ -1130,7 +1130,7 @@ namespace PitchContour.ViewModels
             using (StreamReader streamReader = new StreamReader(stream))
             {
                 bytes = new byte[stream.Length];
-                stream.Read(bytes, 0, (int)bytes.Length);
+                stream.Read(bytes, 0, bytes.Length);
             }
 
             stream.Close();
