@@ -150,9 +150,7 @@ namespace PitchContour
         {
             if (SelectedFileProperty != null)
             {
-                string url = string.Format("{0}", GetWebserviceAddress());
-                Uri _UploadUrl = new Uri(url, UriKind.Absolute);
-                UploadUrl = _UploadUrl;
+                UploadUrl = new Uri(GetWebserviceAddress(), UriKind.Absolute);
 
                 var upload = new FileUpload(Application.Current.RootVisual.Dispatcher, UploadUrl, SelectedFileProperty);
                 // 1024 * 1024 * 4 is 4,194,304 bytes.
@@ -201,9 +199,7 @@ namespace PitchContour
 
             string webDomain = appAddress.Replace(appBase, "");
 
-            string str1 = string.Format("{0}/{1}", webDomain, "WebService/FileUpload.ashx");
-
-            return str1;
+            return string.Format("{0}/{1}", webDomain, "WebService/FileUpload.ashx");
         }
 
         /// <summary>

@@ -255,10 +255,6 @@ namespace PitchContour.ViewModels
             timer.Interval = TimeSpan.FromMilliseconds(1000);
             timer.Tick += new EventHandler(timer_Tick);
             DoGetSampleVoicePitchData(true);
-
-            var d1 = IsPreviousEnabled;
-            var d2 = IsNextEnabled;
-
         }
         #endregion
 
@@ -616,10 +612,7 @@ namespace PitchContour.ViewModels
 
         private void DoMovePreviousExercise()
         {
-            bool b;
-
-            b = ExerciseManager.Instance.MovePrevious();
-            if (b)
+            if (ExerciseManager.Instance.MovePrevious())
             {
                 DoGetSampleVoicePitchData(true);
 
@@ -640,10 +633,7 @@ namespace PitchContour.ViewModels
 
         private void DoMoveNextExercise()
         {
-            bool b;
-
-            b = ExerciseManager.Instance.MoveNext();
-            if (b)
+            if (ExerciseManager.Instance.MoveNext())
             {
                 DoGetSampleVoicePitchData(true);
 
@@ -749,11 +739,6 @@ namespace PitchContour.ViewModels
             List<double> sampleSlicedSlopes = this.sampleSlicedSlopes.ToList();
             double correctSlopeCount = 0.0;
 
-            int sampleLength = GetLastX(sampleVoicePitchValues) - GetFirstX(sampleVoicePitchValues);
-            int userLength = GetLastX(userVoicePitchValues) - GetFirstX(userVoicePitchValues);
-
-            double lengthGrade = (double)Math.Abs(userLength - sampleLength) / sampleLength;
-
             List<int> sampleSegmentList = GetPitchSegmentLengthList(sampleVoicePitchValues).Where(v => v > 0).ToList();
             List<int> userSegmentList = GetPitchSegmentLengthList(userVoicePitchValues).Where(v => v > 0).ToList();
             
@@ -791,7 +776,6 @@ namespace PitchContour.ViewModels
             }
 
             int sampleSegmentCountAll = GetPitchSegmentLengthList(sampleVoicePitchValues).Count();
-            int userSegmentCountAll = GetPitchSegmentLengthList(userVoicePitchValues).Count();
             
             double segmentCountDifference = (double)Math.Abs(userSegmentList.Count() - sampleSegmentList.Count()) / sampleSegmentCountAll;
             Grade = x2 == 0 ? 0 : (int)((correctSlopeCount / x2) * CANVAS_HEIGHT * (1 - segmentCountDifference));
@@ -898,7 +882,6 @@ namespace PitchContour.ViewModels
 
                 int n = 0;
                 double m;
-                n = 0;
                 double sumX = 0;
                 double sumY = 0;
                 double sumX2 = 0;
@@ -913,7 +896,6 @@ namespace PitchContour.ViewModels
                 }
 
                 m = pointList.Count() * sumX2 - sumX * sumX;
-                double intercept = (sumY * sumX2 - sumXY * sumX) / m;
                 slope = (pointList.Count() * sumXY - sumY * sumX) / m;
 
 
@@ -927,9 +909,6 @@ namespace PitchContour.ViewModels
         {
             List<double> slopeList = new List<double>();
 
-            int firstIndex = GetFirstX(pitchValues);
-            int lastIndex = GetLastX(pitchValues);
-            int length = lastIndex - firstIndex;
             List<int> segmentList = GetPitchSegmentLengthList(pitchValues);
 
 
@@ -954,7 +933,6 @@ namespace PitchContour.ViewModels
 
                     int n = 0;
                     double m;
-                    n = 0;
                     double sumX = 0;
                     double sumY = 0;
                     double sumX2 = 0;
@@ -969,7 +947,6 @@ namespace PitchContour.ViewModels
                     }
 
                     m = pointList.Count() * sumX2 - sumX * sumX;
-                    double intercept = (sumY * sumX2 - sumXY * sumX) / m;
                     slope = (pointList.Count() * sumXY - sumY * sumX) / m;
 
                     slopeList.Add(slope);
@@ -1042,8 +1019,6 @@ namespace PitchContour.ViewModels
         {
             double min = points.Min();
             double max = points.Max();
-            double yOffset = max - min / 2;
-            double yRange = (Math.Abs(min) > max) ? Math.Abs(min) : max;
 
             double xFactor = CANVAS_WIDTH / points.Count();
             double yFactor = CANVAS_HEIGHT / (max - min);
@@ -1071,13 +1046,8 @@ namespace PitchContour.ViewModels
             StringBuilder sb = new StringBuilder();
             if (pitchValues.Count() > 0)
             {
-                double min = pitchValues.Min();
-                double max = pitchValues.Max();
-                double yRange = (Math.Abs(min) > max) ? Math.Abs(min) : max;
-
                 double xFactor = CANVAS_WIDTH / pitchValues.Count() * xAdjustFactor;
-                double yFactor = CANVAS_HEIGHT / (max - min);
-                yFactor = PITCHDATAYSCALE;
+                double yFactor = PITCHDATAYSCALE;
 
                 int lastPoint = 0;
                 int i = 0;
