@@ -1,6 +1,6 @@
 /*
- * One test for each of the trainer's jobs, started through App as the plug-in stand-in starts it,
- * against the site stand-in; then the analysis and the upload's error path that the jobs rest on.
+ * One test for each thing the trainer does, started through App as the plug-in stand-in starts it,
+ * against the site stand-in; then the analysis and the upload's error path that they rest on.
  */
 using System;
 using System.Collections.Generic;
